@@ -35,7 +35,7 @@ namespace FiFa12DemoHA.Tests
         static WizardTests()
         {
             // Mono keeps HKEY_LOCAL_MACHINE in this folder; it is read once, before the first use.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "registry"));
         }
 
         public WizardTests()
@@ -61,6 +61,14 @@ namespace FiFa12DemoHA.Tests
         string Read(string file)
         {
             return File.ReadAllText(Path.Combine(game, file));
+        }
+
+        // The six files equal the patch data, and the marker exe is in place.
+        void AssertPatched()
+        {
+            foreach (string[] file in Patched)
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "src/Resources", file[1])), File.ReadAllBytes(Path.Combine(game, file[0])));
+            Assert.True(File.Exists(Path.Combine(game, "晨星汉化/晨星汉化.exe")));
         }
 
         static void SetInstallDir(string folder)
@@ -250,18 +258,14 @@ namespace FiFa12DemoHA.Tests
             });
             for (int i = 0; i < Originals.Length; i++)
                 Assert.Equal("original " + Originals[i], Read("晨星汉化/备份/" + Backups[i]));
-            foreach (string[] file in Patched)
-                Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "src/Resources", file[1])), File.ReadAllBytes(Path.Combine(game, file[0])));
-            Assert.True(File.Exists(Path.Combine(game, "晨星汉化/晨星汉化.exe")));
+            AssertPatched();
         }
 
         [Fact]
         public void InstallWithoutBackupLeavesOnlyTheInstallActions()
         {
             Run(form => Install(form, "汉化不备份"));
-            foreach (string[] file in Patched)
-                Assert.Equal(File.ReadAllBytes(Path.Combine(Root, "src/Resources", file[1])), File.ReadAllBytes(Path.Combine(game, file[0])));
-            Assert.True(File.Exists(Path.Combine(game, "晨星汉化/晨星汉化.exe")));
+            AssertPatched();
             Assert.False(Directory.Exists(Path.Combine(game, "晨星汉化/备份")));
             Run(form =>
             {
