@@ -181,11 +181,11 @@ namespace FiFa12DemoHA.Tests
         public void StartShowsTheRegistryFolderWithoutItsTrailingBackslash()
         {
             SetInstallDir(game + "\\");
-            string text = null;
-            bool enabled = false;
-            Run(form => { text = Get<TextBox>(form, "txt_Dir").Text; enabled = Get<Button>(form, "con_Dir").Enabled; });
-            Assert.Equal(game, text);
-            Assert.True(enabled);
+            Run(form =>
+            {
+                Assert.Equal(game, Get<TextBox>(form, "txt_Dir").Text);
+                Assert.True(Get<Button>(form, "con_Dir").Enabled);
+            });
         }
 
         [Fact]
