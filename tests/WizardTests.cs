@@ -71,6 +71,12 @@ namespace FiFa12DemoHA.Tests
             Assert.True(File.Exists(Path.Combine(game, "晨星汉化/晨星汉化.exe")));
         }
 
+        // Holds a game file open with no sharing, as the running game would.
+        FileStream Lock(string file)
+        {
+            return new FileStream(Path.Combine(game, file), FileMode.Open, FileAccess.Read, FileShare.None);
+        }
+
         static void SetInstallDir(string folder)
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\EA SPORTS\\EA SPORTS FIFA 12"))
@@ -250,6 +256,19 @@ namespace FiFa12DemoHA.Tests
         [Fact]
         public void InstallWithBackupKeepsTheOriginalsAndWritesThePatch()
         {
+            // A backup that fails (the game holds a file open) ends the program before any game
+            // file is written.
+            using (Lock(Originals[1]))
+            {
+                Assert.True(Run(form =>
+                {
+                    Click(form, "con_Dir");
+                    Answer(dialog => { dialog.DialogResult = DialogResult.Yes; Answer(DialogResult.OK); });
+                    Click(form, "bth_HA");
+                }));
+            }
+            foreach (string original in Originals)
+                Assert.Equal("original " + original, Read(original));
             Run(form =>
             {
                 Install(form, "汉化并备份");
@@ -277,7 +296,13 @@ namespace FiFa12DemoHA.Tests
         [Fact]
         public void RestoreAfterABackupPutsTheOriginalsBack()
         {
+            // A second install with backup keeps the first one's originals.
             Run(form => Install(form, "汉化并备份"));
+            Run(form => Install(form, "汉化并备份"));
+            // A restore that can't write a game file (the game holds it open) keeps its backup.
+            using (Lock(Originals[1]))
+                Run(form => Install(form, "还原原文件"));
+            Assert.Equal("original " + Originals[1], Read("晨星汉化/备份/" + Backups[1]));
             Run(form =>
             {
                 Click(form, "con_Dir");
